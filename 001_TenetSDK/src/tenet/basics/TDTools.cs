@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Net.Sockets;
+using System.Net.NetworkInformation;
+using TenetSDK.tenet.error;
+
+namespace TenetSDK.tenet.basics
+{
+    /**
+     * @Class TenetTools
+     * @Description 公共函数库
+     */
+    class TDTools
+    {
+
+        /**
+         * 封装数据体
+         * @param p
+         * @return
+         */
+        public static byte[] package2Byte(TDPackage p)
+        {
+            List<Byte> bytes = new List<byte>();
+            // int seqNum;
+            byte[] bytes1 = BitConverter.GetBytes(p.seqNum);
+            ByteUtils.putBytesToList(bytes, bytes1);
+            // byte sign;
+            bytes.Add(p.sign);
+            // short version;
+            byte[] bytes2 = BitConverter.GetBytes(p.version);
+            ByteUtils.putBytesToList(bytes, bytes2);
+            // byte deviceType;
+            bytes.Add(p.deviceType);
+            // short deviceID;
+            byte[] bytes3 = BitConverter.GetBytes(p.deviceID);
+            ByteUtils.putBytesToList(bytes, bytes3);
+            // byte cmd;
+            bytes.Add(p.cmd);
+            // int dataLen;
+            byte[] bytes4 = BitConverter.GetBytes(p.dataLen);
+            ByteUtils.putBytesToList(bytes, bytes4);
+            // byte[] data;
+            if (p.dataLen > 0 && null != p.data && p.data.Length == p.dataLen)
+            {
+                foreach (byte b in p.data)
+                {
+                    bytes.Add(b);
+                }
+            }
+            byte[] data = ByteUtils.arraylistTobytes(bytes);
+            return data;
+        }
+
+        /**
+         * 解包成结构化数据包
+         * @param data
+         * @return 结构化数据包
+         */
+        public static TDPackage byte2Package(byte[] data)
+        {
+            // 头部字段读取至第16个字节（CRC位），不足则无法解包
+            if (null == data || data.Length < 16)
+            {
+                return null;
+            }
+            byte[] head = data.Take(TDPackage.LEN_HEAD).ToArray();
+            byte[] subData = data.Skip(TDPackage.LEN_HEAD).Take(data.Length - TDPackage.LEN_HEAD).ToArray();//手工实现CopyOf
+            TDPackage p = new TDPackage();
+            // seqNum
+            byte[] sAry1 = head.Take(4).ToArray();
+            int seq = BitConverter.ToInt32(sAry1, 0);
+            p.seqNum = seq;
+            // sign
+            byte sign = head[4];
+            p.sign = sign;
+            // version
+            byte[] sAry2 = head.Skip(5).Take(2).ToArray();
+            short version = BitConverter.ToInt16(sAry2, 0);
+            p.version = version;
+            // deviceType
+            byte deviceType = head[7];
+            p.deviceType = deviceType;
+            // deviceID
+            byte[] sAry3 = head.Skip(8).Take(2).ToArray();
+            short deviceId = BitConverter.ToInt16(sAry3, 0);
+            p.deviceID = deviceId;
+            // cmd
+            byte cmd = head[10];
+            p.cmd = cmd;
+            // dataLen
+            byte[] sAry4 = head.Skip(11).Take(4).ToArray();
+            int dataLen = BitConverter.ToInt32(sAry4, 0);
+            p.dataLen = dataLen;
+            // data
+            p.data = subData;
+            byte bHeadcrc = head[15];
+            byte bCrc = makeCRC(head);
+            if (bHeadcrc != bCrc)
+            {
+                Error.crc2ErrorException("Head Crc Error form(" + head.ToString() + ")");
+            }
+            return p;
+        }
+
+        /**
+         * 合成通讯参数
+         * @param ip1
+         * @param ip2
+         * @param param
+         * @return
+         */
+        public static byte[] Param2Bytes(string ip1, string ip2, string param)
+        {
+            List<Byte> list = new List<byte>();
+            // IP Address
+            string[] sAry = ip1.Split('.');
+            foreach (string item in sAry)
+            {
+
+                list.Add(Convert.ToByte(item));
+            }
+
+            // 第二个IP地址
+            int i = 8;
+            while (i != 0)
+            {
+                list.Add(0);
+                i--;
+            }
+
+            // 参数内容
+            byte[] bb = null;
+            if (null != param)
+            {
+                bb = System.Text.Encoding.ASCII.GetBytes(param);
+                foreach (byte b in bb)
+                {
+                    list.Add(b);
+                }
+            }
+            return list.ToArray();
+        }
+
+        /**
+         * 合成有效数据结构
+         *
+         * [命令] + [数据] + [CRC校验]
+         *
+         * @param data
+         * @return
+         */
+        public static byte[] makeCRCData(byte[] data)
+        {
+            List<Byte> list = new List<byte>();
+            // 增加协议呢
+            list.Add(TenetCmd.TCP_NET_PARAM);
+
+            // 数据区
+            ByteUtils.putBytesToList(list, data);
+
+            // CRC校验位
+            list.Add(makeCRC(data));
+            byte[] crcData = ByteUtils.arraylistTobytes(list);
+
+            return crcData;
+        }
+
+        /**
+     * 制作数据体CRC校验位
+     * @param data
+     * @return
+     */
+        public static byte makeCRC(byte[] data)
+        {
+            byte temp = data[0];
+            for (int i = 1; i < data.Length; i++)
+            {
+                temp ^= data[i];
+            }
+            return temp;
+        }
+
+        /// <summary>
+        /// 正则表达式判断String是否是以小数点分格式的IP地址
+        /// </summary>
+        /// <param name="str"></param>
+        /// <returns></returns>
+        public static bool isIPAddr(String str)
+        {
+            String patternStr = @"(\d{1,3}\.){3}(\d{1,3})";
+            PatternCheck patternCheck = new PatternCheck(patternStr);
+            return patternCheck.Check(str);
+        }
+
+        /// <summary>
+        /// 获取本机IP地址
+        /// </summary>
+        /// <returns>IP地址</returns>
+        public static String getLocalIP()
+        {
+            String localIP = "192.168.1.101";
+            try
+            {
+                NetworkInterface[] adapters = NetworkInterface.GetAllNetworkInterfaces();
+                foreach (NetworkInterface adapter in adapters)
+                {
+                    IPInterfaceProperties adapterProperties = adapter.GetIPProperties();
+
+                    // NOTE:一些Mac 地址开头的虚拟或无效网卡
+                    String macString = adapter.GetPhysicalAddress().ToString();
+                    if (macString.StartsWith("00-50") || macString.StartsWith("00-05")
+                        || macString.StartsWith("00-0F") || macString.StartsWith("00-14"))
+                    {
+                        continue;
+                    }
+                    if (adapterProperties.GatewayAddresses.FirstOrDefault() != null)
+                    {
+                        foreach (UnicastIPAddressInformation ip in adapterProperties.UnicastAddresses)
+                        {
+                            if (ip.Address.AddressFamily.ToString() == "InterNetwork")
+                            {
+                                String[] p = ip.Address.ToString().Split('.');
+                                if (p[0] == "127" || p[0] == "0" || p[0] == "169")
+                                {
+                                    continue;
+                                }
+                                localIP = ip.Address.ToString();
+                            }
+                        }
+                    }
+                }
+            }
+            catch (System.Exception)
+            {
+
+            }
+            return localIP;
+        }
+    }
+}
