@@ -120,6 +120,9 @@ namespace PGS325Agent
     {
       Task.Run(() =>
       {
+        PGS325CL.Throttling.Fired += SVC_CODE.WSSessionCmds.OnScreensChanged;
+        communicator.OnReported += SVC_CODE.WSSessionCmds.OnScreenReported;
+        communicator.Start();
       });
     }
 

@@ -2,6 +2,7 @@
  * Parses configured times of day into hour and minute pairs that Job_Schedule uses to set daily
  * run times.
  */
+using PGS325CL;
 using System;
 using System.Collections.Generic;
 

@@ -309,6 +309,7 @@ namespace PGS325Agent.SVC_CODE
             if (ultra != null)
             {
                 ultra.is_private = 1;
+                new SQLiteSensorProvider().AddOrUpdateSensor(ultra, BizObject.CurrentUser);
                 SetReservedLot(nodeMAC);
             }
         }
@@ -320,6 +321,7 @@ namespace PGS325Agent.SVC_CODE
             if (ultra != null)
             {
                 ultra.is_private = 0;
+                new SQLiteSensorProvider().AddOrUpdateSensor(ultra, BizObject.CurrentUser);
                 SetReservedLot(nodeMAC);
             }
         }

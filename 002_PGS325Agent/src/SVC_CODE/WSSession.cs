@@ -23,7 +23,8 @@ namespace PGS325Agent.SVC_CODE
 
         private static void BroadcastLog(string msg)
         {
-            WSSessionLog.Broadcast("AGENT | " + msg);
+            if (enableAgentBroadcastLog)
+                WSSessionLog.Broadcast("AGENT | " + msg);
         }
 
         public static void Start(bool withSSL = false)

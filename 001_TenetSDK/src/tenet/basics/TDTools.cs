@@ -195,6 +195,16 @@ namespace TenetSDK.tenet.basics
         }
 
         /// <summary>
+        /// 以小数点分格式的IP地址转为4字节数组
+        /// </summary>
+        /// <param name="ip">IP地址</param>
+        /// <returns>4字节数组</returns>
+        public static byte[] ipToBytes(String ip)
+        {
+            return ip.Split('.').Select(item => Convert.ToByte(item)).ToArray();
+        }
+
+        /// <summary>
         /// 获取本机IP地址
         /// </summary>
         /// <returns>IP地址</returns>
