@@ -106,7 +106,11 @@ public class ControllerTests
     }
   }
 
-  /// <summary>Reports that are short, repeated, or with a bad head are refused; only a scanning controller discovers sensors.</summary>
+  /// <summary>
+  /// Reports that are short, repeated, with a bad head, or come while the handler is stopped are
+  /// refused, and net params then answer the controller's own address; lot numbers are refused;
+  /// only a scanning controller discovers sensors.
+  /// </summary>
   [Fact]
   public void ReportRules()
   {
@@ -114,6 +118,11 @@ public class ControllerTests
     const string id = "B1B2B3B4B5B6B7B8B9BABBBC";
     var node = Register("127.0.0.7", id);
     Assert.Equal("none", Reply(Send("127.0.0.7", id, 0x30, Report(1, 1), goodCrc: false)));
+    Assert.Equal("A3:7F", Reply(Send("127.0.0.7", id, 0x23, new byte[16])));
+    agent.StartServer().Stop();
+    Assert.StartsWith("95:157F000007", Reply(Send("127.0.0.7", id, 0x15, new byte[0])));
+    Assert.Equal("B0:7F", Reply(Send("127.0.0.7", id, 0x30, Report(1, 1))));
+    agent.StartServer().Play();
     Assert.Equal("B0:7F", Reply(Send("127.0.0.7", id, 0x30, Report(1, 1, 30))));
     node.scan_ultrasonic = 0;
     new SQLiteControllerProvider().AddOrUpdateDevice(node, BizObject.CurrentUser);
