@@ -119,7 +119,7 @@ namespace TenetSDK
             {
                 seqNum = 0;
             }
-            TDPackage pkg = new TDPackage(seqNum, cmd);
+            TDPackage pkg = new TDPackage(seqNum++, cmd);
             int dataLen = 0;
             if (data != null && data.Length > 0)
             {
@@ -138,7 +138,7 @@ namespace TenetSDK
             {
                 seqNum = 0;
             }
-            TDPackage pkg = new TDPackage(seqNum, cmd);
+            TDPackage pkg = new TDPackage(seqNum++, cmd);
             int dataLen = 0;
             if (null != data)
             {

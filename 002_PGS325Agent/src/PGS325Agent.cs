@@ -222,6 +222,7 @@ namespace PGS325Agent
       SimpleLog.Log("Let's restart the service.");
       var pgsService = new ServiceController("PGS325Agent");
       pgsService.Stop();
+      pgsService.WaitForStatus(ServiceControllerStatus.Stopped);
       pgsService.Start();
       return "Done";
     }

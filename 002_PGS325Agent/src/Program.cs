@@ -79,7 +79,7 @@ namespace PGS325Agent
 
     private static bool IsSystemResuming()
     {
-      return Environment.TickCount < 60000;
+      return (uint)Environment.TickCount < 60000;
     }
 
     /// <summary>

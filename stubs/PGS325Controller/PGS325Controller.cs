@@ -1,9 +1,8 @@
 // A stand-in PGS325 controller board (a device) for runs here, not the real thing.
 // Answers the Tenet UDP scan, asks the server for net params, sends state reports over
 // TCP (one frame per connection) and prints the reserved-lot command it is sent.
-// Frames it sends: 19-byte head (seq, 0x7F, 0x0100, type, id, cmd, dataLen, 4 check bytes)
-// then data. byte2Package wants head[15] == XOR of all 19 head bytes, so bytes 0..14 and
-// 16..18 must XOR to 0: byte 15 = byte 16 = XOR of bytes 0..14, bytes 17, 18 = 0.
+// Frames it sends: 19-byte head (seq, 0x7F, 0x0100, type, id, cmd, dataLen, check byte, 3 zero
+// bytes) then data; byte2Package wants the check byte (head[15]) == XOR of head bytes 0..14.
 // Frames the SDK sends have a 15-byte head (package2Byte writes no check bytes).
 namespace PGS325Controller
 {
@@ -171,7 +170,6 @@ namespace PGS325Controller
             frame[10] = cmd;
             BitConverter.GetBytes(data.Length).CopyTo(frame, 11);
             frame[15] = Xor(frame, 0, 15);
-            frame[16] = frame[15];
             data.CopyTo(frame, HeadLen);
             return frame;
         }

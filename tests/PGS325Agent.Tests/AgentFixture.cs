@@ -67,8 +67,8 @@ public static class Helpers
   }
 
   /// <summary>
-  /// A controller's frame as TDTools.byte2Package reads it: a 19-byte head, its fields and then x, x,
-  /// 0, 0 where x is the XOR of the fields, so that byte 15 is the XOR of all 19; then the data.
+  /// A controller's frame as TDTools.byte2Package reads it: a 19-byte head, its fields, then their
+  /// XOR as the check byte and 3 zero bytes; then the data.
   /// </summary>
   public static byte[] Frame(byte cmd, byte[] data, bool goodCrc = true)
   {
@@ -76,7 +76,7 @@ public static class Helpers
     f.AddRange(BitConverter.GetBytes(data.Length));
     byte x = 0;
     f.ForEach(b => x ^= b);
-    f.AddRange(new byte[] { x, (byte)(goodCrc ? x : x ^ 1), 0, 0 });
+    f.AddRange(new byte[] { (byte)(goodCrc ? x : x ^ 1), 0, 0, 0 });
     f.AddRange(data);
     return f.ToArray();
   }

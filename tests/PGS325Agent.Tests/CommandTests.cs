@@ -1,5 +1,10 @@
 using PGS325Agent;
+using PGS325Agent.SVC_CODE;
 using PGS325CL;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [Collection("agent")]
@@ -41,6 +46,27 @@ public class CommandTests
       Assert.Equal("Done", client.Ask("refresh").response);
       Assert.Equal("fly is a wrong command.", client.Ask("fly").response);
     }
+  }
+
+  /// <summary>Pushes reach every logged-in client while other clients log in.</summary>
+  [Fact]
+  public void PushesReachEveryClientWhileOthersLogIn()
+  {
+    var clients = Enumerable.Range(0, 30).Select(_ => new Client().Login()).ToList();
+    clients.ForEach(c => c.Ask("state"));
+    var joining = Task.Run(() => Enumerable.Range(0, 20).Select(_ => { var c = new Client().Login(); c.Ask("state"); return c; }).ToList());
+    int pushes = 0;
+    for (; !joining.IsCompleted; pushes++)
+    {
+      WSSessionCmds.OnStateChanged($"push{pushes}");
+      Thread.Sleep(1);
+    }
+    foreach (var client in clients)
+    {
+      var seen = new HashSet<string>();
+      Assert.NotNull(client.Next(t => t.Contains("push") && seen.Add(t) && seen.Count == pushes, 20000));
+    }
+    clients.Concat(joining.Result).ToList().ForEach(c => c.Dispose());
   }
 
   /// <summary>Job 5: the log websocket gets the agent's lines while enabled, and every log loud text.</summary>

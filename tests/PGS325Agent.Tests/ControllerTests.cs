@@ -41,7 +41,10 @@ public class ControllerTests
     return new SQLiteControllerProvider().GetDeviceByMAC(id)!;
   }
 
-  /// <summary>Job 7: the scan reaches a controller, whose answer registers it and gets its net params.</summary>
+  /// <summary>
+  /// Job 7: the scan reaches a controller, whose answer registers it and gets its net params (its own
+  /// address and the server's) under a sequence number of their own.
+  /// </summary>
   [Fact]
   public void ScannedControllerIsRegistered()
   {
@@ -62,7 +65,8 @@ public class ControllerTests
       do
         setIp = device.Receive(ref from);
       while (setIp[10] != 0x11);
-      Assert.Equal("157F000005", Utils.byte2HexString(setIp.Skip(15).Take(5).ToArray()));
+      Assert.NotEqual(scan.Take(4), setIp.Take(4));
+      Assert.Equal("157F000005" + "7F000001" + "00000000", Utils.byte2HexString(setIp.Skip(15).Take(13).ToArray()));
     }
     Helpers.WaitFor(() => new SQLiteControllerProvider().GetDeviceByMAC(id) != null, 20000);
     var node = new SQLiteControllerProvider().GetDeviceByMAC(id)!;

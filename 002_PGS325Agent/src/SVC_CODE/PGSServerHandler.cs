@@ -1,6 +1,7 @@
 using PGS325CL;
 using PGS325CL.Provider;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -33,7 +34,7 @@ namespace PGS325Agent.SVC_CODE
         private Func<String, String, byte[], Boolean> OnUltraReport;
         private Func<String, String, byte[], byte[]> OnGetLotNums;
 
-        private static Dictionary<string, string> trackDic = new Dictionary<string, string>();
+        private static ConcurrentDictionary<string, string> trackDic = new ConcurrentDictionary<string, string>();
         private static int counter = 1;
 
         public string USS_State
@@ -204,7 +205,7 @@ namespace PGS325Agent.SVC_CODE
                     {
                         try
                         {
-                            Task.Run(() => { OnStateChanged(curReport); });
+                            OnStateChanged(curReport);
                         }
                         catch (Exception ex)
                         {
@@ -270,6 +271,7 @@ namespace PGS325Agent.SVC_CODE
                     }
                 }// endfor each bit
                 node.scan_ultrasonic = 0;
+                prov.AddOrUpdateDevice(node, BizObject.CurrentUser);
                 return true;
             }//endif match the problem-node !!
             return false;

@@ -47,12 +47,14 @@ namespace PGS325Agent.SVC_CODE
                     server.AddWebSocketService<WSSession>(svcPath);
                 }
                 server.Start();
+                SimpleLog.BROADCAST_LOG -= BroadcastLog;
                 SimpleLog.BROADCAST_LOG += BroadcastLog;
                 SimpleLog.Log("PGS WS handler started on (" + port + ").", SimpleLog.Severity.INF);
             }
             catch (Exception ex)
             {
                 SimpleLog.Log(ex);
+                throw;
             }
         }//end start()
 
@@ -119,11 +121,14 @@ namespace PGS325Agent.SVC_CODE
         {
             try
             {
-                foreach (string smsg in postbondMsg)
+                lock (postbondMsg)
                 {
-                    SessionsProxy.Broadcast(smsg);
+                    foreach (string smsg in postbondMsg)
+                    {
+                        SessionsProxy.Broadcast(smsg);
+                    }
+                    postbondMsg.Clear();
                 }
-                postbondMsg.Clear();
             }
             catch(Exception ex)
             {
@@ -140,7 +145,8 @@ namespace PGS325Agent.SVC_CODE
             catch(Exception ex)
             {
                 SimpleLog.Log(ex);
-                postbondMsg.Add(msg);
+                lock (postbondMsg)
+                    postbondMsg.Add(msg);
             }
         }
     }

@@ -13,6 +13,7 @@ using PGS325CL.Screen;
 using System;
 using System.Linq;
 using System.Text;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -24,7 +25,7 @@ namespace PGS325Agent.SVC_CODE
     /// Keyed by the websocket session ID as text, so each connection is stored once with its first
     /// validated user; later commands on that connection do not replace the entry.
     /// </summary>
-    public static Dictionary<string, UserNode> verifiedClientsDic = new Dictionary<string, UserNode>();
+    public static ConcurrentDictionary<string, UserNode> verifiedClientsDic = new ConcurrentDictionary<string, UserNode>();
     /// <summary>
     /// Entries are updated in place by deviceId under a lock in OnScreenReported.
     /// </summary>
@@ -37,11 +38,11 @@ namespace PGS325Agent.SVC_CODE
       // "log loud" commands carry free text that must not be split at spaces, so they are parsed
       // separately into three parts.
       const string numbering = "log loud ";
-      bool isLogloud = p.command.ToLower().StartsWith(numbering);
+      bool isLogloud = p.command.ToLower().StartsWith(numbering) && p.command.IndexOf(' ', numbering.Length) > 0;
       if (isLogloud)
       {
-        // For "log loud 7 disk full" the code is "7" and the content is "disk full"; the code must
-        // be followed by a space, or the length given to Substring is negative and it throws.
+        // For "log loud 7 disk full" the code is "7" and the content is "disk full"; a code with no
+        // space and text after it is not a log loud command.
         var code = p.command.Substring(numbering.Length, p.command.IndexOf(' ', numbering.Length) - numbering.Length);
         var contennt = p.command.Substring(numbering.Length + code.Length + 1);
         parts = new[] { "logloud", code, contennt };
@@ -87,7 +88,7 @@ namespace PGS325Agent.SVC_CODE
           if (!verifiedClientsDic.ContainsKey(handler.ID.ToString()))
           {
             user.WSSessionHandler = handler;
-            verifiedClientsDic.Add(handler.ID.ToString(), user);
+            verifiedClientsDic.TryAdd(handler.ID.ToString(), user);
           }
           // The refreshed token goes out with every validated reply, so clients always receive the
           // current license state.
@@ -212,8 +213,7 @@ namespace PGS325Agent.SVC_CODE
 
     /// <summary>
     /// Removes entries whose session is no longer Open or whose user has timed out; they are
-    /// collected into an array first because removing during enumeration of the dictionary would
-    /// throw.
+    /// collected into an array first, then removed.
     /// </summary>
     private static void CleanTimedoutClients()
     {
@@ -226,7 +226,7 @@ namespace PGS325Agent.SVC_CODE
           return false;
         }).ToArray();
       foreach (var item in timedoutUsers)
-        verifiedClientsDic.Remove(item.Key);
+        verifiedClientsDic.TryRemove(item.Key, out _);
     }
 
     /// <summary>
@@ -308,12 +308,13 @@ namespace PGS325Agent.SVC_CODE
     {
       var builder = new StringBuilder();
       string sep = "";
-      foreach (var s in screensList)
-      {
-        builder.Append(sep);
-        builder.Append(s.ToJson);
-        sep = " | ";
-      }
+      lock (screensList)
+        foreach (var s in screensList)
+        {
+          builder.Append(sep);
+          builder.Append(s.ToJson);
+          sep = " | ";
+        }
       return builder.ToString();
     }
 

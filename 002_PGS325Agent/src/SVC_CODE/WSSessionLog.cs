@@ -70,11 +70,14 @@ namespace PGS325Agent.SVC_CODE
     {
       try
       {
-        foreach (string msg in postbondMsg)
-          SessionsProxy?.Broadcast(msg);
-        // The list is cleared only if every resend succeeds; an exception leaves it intact and is
-        // swallowed.
-        postbondMsg.Clear();
+        lock (postbondMsg)
+        {
+          foreach (string msg in postbondMsg)
+            SessionsProxy?.Broadcast(msg);
+          // The list is cleared only if every resend succeeds; an exception leaves it intact and is
+          // swallowed.
+          postbondMsg.Clear();
+        }
       }
       catch { }
     }
@@ -90,7 +93,8 @@ namespace PGS325Agent.SVC_CODE
       {
         SimpleLog.Log(ex);
         // The failed message is queued for a later resend; duplicates are not checked.
-        postbondMsg.Add(msg);
+        lock (postbondMsg)
+          postbondMsg.Add(msg);
       }
     }
 

@@ -96,7 +96,7 @@ namespace TenetSDK.tenet.basics
             // data
             p.data = subData;
             byte bHeadcrc = head[15];
-            byte bCrc = makeCRC(head);
+            byte bCrc = makeCRC(head.Take(15).ToArray());
             if (bHeadcrc != bCrc)
             {
                 Error.crc2ErrorException("Head Crc Error form(" + head.ToString() + ")");
@@ -123,7 +123,8 @@ namespace TenetSDK.tenet.basics
             }
 
             // 第二个IP地址
-            int i = 8;
+            list.AddRange(ipToBytes(ip2));
+            int i = 4;
             while (i != 0)
             {
                 list.Add(0);
@@ -220,8 +221,8 @@ namespace TenetSDK.tenet.basics
 
                     // NOTE:一些Mac 地址开头的虚拟或无效网卡
                     String macString = adapter.GetPhysicalAddress().ToString();
-                    if (macString.StartsWith("00-50") || macString.StartsWith("00-05")
-                        || macString.StartsWith("00-0F") || macString.StartsWith("00-14"))
+                    if (macString.StartsWith("0050") || macString.StartsWith("0005")
+                        || macString.StartsWith("000F") || macString.StartsWith("0014"))
                     {
                         continue;
                     }

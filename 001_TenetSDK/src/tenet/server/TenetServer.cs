@@ -52,7 +52,15 @@ namespace TenetSDK.tenet.server
 
         public void Stop()
         {
+            if (active)
+            {
+                tcpServer.stop();
+                tcpSender.stop();
+                udpServer.stop();
+                udpSender.stop();
+            }
             tcpServer = null;
+            tcpSender = null;
             udpServer = null;
             udpSender = null;
             active = false;

@@ -17,6 +17,7 @@ namespace TenetSDK.tenet.tcp
 
         private int port = 0;
         private TcpListener tcpListener;
+        private bool running = false;
        
         public Tenet_TCPServer(ComCallback callback, int port)
         {
@@ -31,21 +32,34 @@ namespace TenetSDK.tenet.tcp
                 executor = new Thread(WatchTask);
                 executor.IsBackground = true;
             }
+            running = true;
             executor.Start();
             ThreadPool.SetMaxThreads(5, 5);
         }
 
+        public void stop()
+        {
+            running = false;
+            if (tcpListener != null)
+            {
+                tcpListener.Stop();
+            }
+        }
+
         private void WatchTask()
         {
-            if (tcpListener == null)
+            while (running)
             {
-                tcpListener = new TcpListener(IPAddress.Parse(TenetConfig.TCP_SERVER_IP), port);
-                tcpListener.Start();
-                serverExec = new Thread(ServerTask);
-                serverExec.IsBackground = true;
-                serverExec.Start();
+                if (tcpListener == null)
+                {
+                    tcpListener = new TcpListener(IPAddress.Parse(TenetConfig.TCP_SERVER_IP), port);
+                    tcpListener.Start();
+                    serverExec = new Thread(ServerTask);
+                    serverExec.IsBackground = true;
+                    serverExec.Start();
+                }
+                Thread.Sleep(5*1000);
             }
-            Thread.Sleep(5*1000);
         }
 
         private void ServerTask()

@@ -13,6 +13,7 @@ namespace TenetSDK.tenet.udp
 
         private ConcurrentQueue<DataHolder> queue;
         private Thread executor;
+        private bool running = false;
         public void start()
         {
             if (null == executor)
@@ -20,6 +21,7 @@ namespace TenetSDK.tenet.udp
                 executor = new Thread(task);
                 executor.IsBackground = true;
             }
+            running = true;
             executor.Start();
         }
 
@@ -45,9 +47,14 @@ namespace TenetSDK.tenet.udp
             queue.Enqueue(holder);
         }
 
+        public void stop()
+        {
+            running = false;
+        }
+
         private void task()
         {
-            while (true)
+            while (running)
             {
                 Thread.Sleep(50);
                 try
@@ -84,14 +91,14 @@ namespace TenetSDK.tenet.udp
             try
             {
                 Logcat.d(TAG, "sendData data：[" + ByteUtils.byte2HexString(data) + "] to(" + serverIP + ")");
-                TcpClient tcpClient = new TcpClient(serverIP, serverPort);
-
-                NetworkStream ns = tcpClient.GetStream();
-                ns.Write(data, 0, data.Length);
-                ns.Flush();
-                Thread.Sleep(100);
-                tcpClient.Close();
-                tcpClient = null;
+                using (TcpClient tcpClient = new TcpClient(serverIP, serverPort))
+                {
+                    NetworkStream ns = tcpClient.GetStream();
+                    ns.Write(data, 0, data.Length);
+                    ns.Flush();
+                    Thread.Sleep(100);
+                    tcpClient.Close();
+                }
             }
             catch (Exception e)
             {

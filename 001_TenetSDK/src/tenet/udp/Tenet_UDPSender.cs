@@ -28,6 +28,8 @@ namespace TenetSDK.tenet.udp
 
         private Thread executor;
 
+        private bool running = false;
+
         public Tenet_UDPSender(int port)
         {
             this.port = port;
@@ -43,7 +45,21 @@ namespace TenetSDK.tenet.udp
                 executor = new Thread(task);
                 executor.IsBackground = true;
             }
+            running = true;
             executor.Start();
+        }
+
+        /// <summary>
+        /// 停止发送服务并释放UDP客户端
+        /// </summary>
+        public void stop()
+        {
+            running = false;
+            if (client != null)
+            {
+                client.Close();
+                client = null;
+            }
         }
 
         /// <summary>
@@ -94,7 +110,7 @@ namespace TenetSDK.tenet.udp
         /// </summary>
         private void task()
         {
-            while (true)
+            while (running)
             {
                 Thread.Sleep(50);
                 try

@@ -54,6 +54,7 @@ namespace TenetSDK.tenet.udp
         /// </summary>
         public void start()
         {
+            client = new UdpClient(port);
             if (null == serverExec)
             {
                 serverExec = new Thread(receiveData);
@@ -71,6 +72,19 @@ namespace TenetSDK.tenet.udp
         }
 
         /// <summary>
+        /// 停止UDP数据服务
+        /// </summary>
+        public void stop()
+        {
+            UdpClient c = client;
+            client = null;
+            if (c != null)
+            {
+                c.Close();
+            }
+        }
+
+        /// <summary>
         /// 启动线程持续接受客户端UDP数据
         /// </summary>
         private void receiveData()
@@ -80,7 +94,6 @@ namespace TenetSDK.tenet.udp
             try
             {
                 point = new IPEndPoint(IPAddress.Any, port);
-                client = new UdpClient(port);
             }
             catch (Exception e)
             {
@@ -108,12 +121,12 @@ namespace TenetSDK.tenet.udp
         /// </summary>
         private void process()
         {
-            while (true)
+            while (client != null)
             {
                 Thread.Sleep(50);
                 try
                 {
-                    if (queue != null && queue.Count > 0)
+                    while (queue != null && queue.Count > 0)
                     {
                         DataHolder obj = null;
                         queue.TryDequeue(out obj);
