@@ -50,7 +50,7 @@ public class CommandTests
 
   /// <summary>Pushes reach every logged-in client while other clients log in.</summary>
   [Fact]
-  public void PushesReachEveryClientWhileOthersLogIn()
+  public async Task PushesReachEveryClientWhileOthersLogIn()
   {
     var clients = Enumerable.Range(0, 30).Select(_ => new Client().Login()).ToList();
     clients.ForEach(c => c.Ask("state"));
@@ -66,7 +66,7 @@ public class CommandTests
       var seen = new HashSet<string>();
       Assert.NotNull(client.Next(t => t.Contains("push") && seen.Add(t) && seen.Count == pushes, 20000));
     }
-    clients.Concat(joining.Result).ToList().ForEach(c => c.Dispose());
+    clients.Concat(await joining).ToList().ForEach(c => c.Dispose());
   }
 
   /// <summary>Job 5: the log websocket gets the agent's lines while enabled, and every log loud text.</summary>
