@@ -270,8 +270,11 @@ namespace PGS325Agent.SVC_CODE
                         }
                     }
                 }// endfor each bit
-                node.scan_ultrasonic = 0;
-                prov.AddOrUpdateDevice(node, BizObject.CurrentUser);
+                if (node.scan_ultrasonic != 0)
+                {
+                    node.scan_ultrasonic = 0;
+                    prov.AddOrUpdateDevice(node, BizObject.CurrentUser);
+                }
                 return true;
             }//endif match the problem-node !!
             return false;
