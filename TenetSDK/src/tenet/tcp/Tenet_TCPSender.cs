@@ -1,4 +1,4 @@
-namespace TenetSDK.tenet.udp
+namespace TenetSDK.tenet.tcp
 {
     using System;
     using System.Collections.Concurrent;
