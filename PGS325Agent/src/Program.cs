@@ -86,13 +86,13 @@ namespace PGS325Agent
     /// Both helpers read attributes of the assembly that contains PGSLicense; a missing attribute
     /// throws because of the null-forgiving access.
     /// </summary>
-    public static string GetAssmblyGuid()
+    public static string GetAssemblyGuid()
     {
       Type type = typeof(PGSLicense);
       return type.Assembly.GetCustomAttribute<GuidAttribute>()!.Value;
     }
 
-    public static string GetAssmblyName()
+    public static string GetAssemblyName()
     {
       Type type = typeof(PGSLicense);
       return type.Assembly.GetCustomAttribute<AssemblyProductAttribute>()!.Product;

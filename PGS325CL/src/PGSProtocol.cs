@@ -9,7 +9,7 @@ namespace PGS325CL
   public class PGSProtocol
   {
     /// <summary>The session of the messages that the agent itself pushes to its clients.</summary>
-    public const string PERMINANTE_SESSION_OF_AGENT = "agent";
+    public const string PERMANENT_SESSION_OF_AGENT = "agent";
 
     public string session = "", command = "", authtoken = "", response = "";
 

@@ -25,7 +25,7 @@ namespace PGS325CL
           slides[PostoMotor.Key(sensor)] = sensor;
     }
 
-    public void ApllyDBStates()
+    public void ApplyDBStates()
     {
       lock (slides)
         foreach (var sensor in slides.Values.ToList())

@@ -100,9 +100,9 @@ public class ControllerTests
       });
       Assert.Equal("B0:00", Reply(Send("127.0.0.6", id, 0x30, Report(0b11, 0b11))));
       Assert.NotNull(client.Next(t => t.Contains("\"command\":\"state\"") && t.Contains($" {id} 127.0.0.6")));
-      Assert.Equal(1, new SQLiteSensorProvider().GetSesnorByMacAndCode(id, 1, 1)!.state);
+      Assert.Equal(1, new SQLiteSensorProvider().GetSensorByMacAndCode(id, 1, 1)!.state);
       Assert.Equal("B0:00", Reply(Send("127.0.0.6", id, 0x30, Report(0b11, 0b01))));
-      Assert.Equal(0, new SQLiteSensorProvider().GetSesnorByMacAndCode(id, 1, 1)!.state);
+      Assert.Equal(0, new SQLiteSensorProvider().GetSensorByMacAndCode(id, 1, 1)!.state);
       var bodies = Enumerable.Range(0, 3).Select(_ => posted.TryTake(out var b, 5000) ? b : "").ToList();
       Assert.Contains("{\"space\":\"A-001\",\"online\":1,\"state\":1}", bodies);
       Assert.Contains("{\"space\":\"A-002\",\"online\":1,\"state\":1}", bodies);
@@ -132,7 +132,7 @@ public class ControllerTests
     new SQLiteControllerProvider().AddOrUpdateDevice(node, BizObject.CurrentUser);
     Assert.Equal("B0:00", Reply(Send("127.0.0.7", id, 0x30, Report(1, 1))));
     Assert.Equal("B0:7F", Reply(Send("127.0.0.7", id, 0x30, Report(1, 1))));
-    Assert.Null(new SQLiteSensorProvider().GetSesnorByMacAndCode(id, 1, 0));
+    Assert.Null(new SQLiteSensorProvider().GetSensorByMacAndCode(id, 1, 0));
     Assert.Equal(new byte[40], new SQLiteSensorProvider().GetRecentStatesByControllerMac(id));
   }
 

@@ -66,7 +66,7 @@ namespace PGS325Agent.SVC_CODE
             reporter.Load();
             postoMotor.Init(Config.agentConfig.MapFilePath, Config.agentConfig.PosotEndPoint);
             reporter.UsePostoMotor(postoMotor);
-            reporter.ApllyDBStates();
+            reporter.ApplyDBStates();
             Play();
             PGSLicense.OnVerify += OnLicenseVerify;
         }
@@ -233,7 +233,7 @@ namespace PGS325Agent.SVC_CODE
 
                         var lineNo = (i/32)+1;
                         var code = (i%32) ;
-                        var sensor = sensorProv.GetSesnorByMacAndCode(mac, lineNo, code);
+                        var sensor = sensorProv.GetSensorByMacAndCode(mac, lineNo, code);
                         if (sensor != null)
                         {
                             if (sensor.online != onlines[i] || sensor.state != statuses[i])

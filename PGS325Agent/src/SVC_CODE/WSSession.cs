@@ -14,7 +14,7 @@ namespace PGS325Agent.SVC_CODE
         public static int port = 8624;
         public static string svcPath = "/pgs";
         public static WebSocketSessionManager SessionsProxy = null;
-        public static List<string> postbondMsg = new List<string>();
+        public static List<string> postponedMsg = new List<string>();
 
         public static WebSocketServer server = null;
 
@@ -79,7 +79,7 @@ namespace PGS325Agent.SVC_CODE
         {
             SimpleLog.Log("PGS OnOpen.", SimpleLog.Severity.INF);
             SessionsProxy = Sessions;
-            BroadcastPostbonded();
+            BroadcastPostponed();
         }
 
         protected override void OnMessage(MessageEventArgs e)
@@ -117,17 +117,17 @@ namespace PGS325Agent.SVC_CODE
             base.OnClose(e);
         }
 
-        public static void BroadcastPostbonded()
+        public static void BroadcastPostponed()
         {
             try
             {
-                lock (postbondMsg)
+                lock (postponedMsg)
                 {
-                    foreach (string smsg in postbondMsg)
+                    foreach (string smsg in postponedMsg)
                     {
                         SessionsProxy.Broadcast(smsg);
                     }
-                    postbondMsg.Clear();
+                    postponedMsg.Clear();
                 }
             }
             catch(Exception ex)
@@ -139,14 +139,14 @@ namespace PGS325Agent.SVC_CODE
         {
             try
             {
-                BroadcastPostbonded();
+                BroadcastPostponed();
                 SessionsProxy.Broadcast(msg);
             }
             catch(Exception ex)
             {
                 SimpleLog.Log(ex);
-                lock (postbondMsg)
-                    postbondMsg.Add(msg);
+                lock (postponedMsg)
+                    postponedMsg.Add(msg);
             }
         }
     }

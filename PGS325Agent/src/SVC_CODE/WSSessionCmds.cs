@@ -44,8 +44,8 @@ namespace PGS325Agent.SVC_CODE
         // For "log loud 7 disk full" the code is "7" and the content is "disk full"; a code with no
         // space and text after it is not a log loud command.
         var code = p.command.Substring(numbering.Length, p.command.IndexOf(' ', numbering.Length) - numbering.Length);
-        var contennt = p.command.Substring(numbering.Length + code.Length + 1);
-        parts = new[] { "logloud", code, contennt };
+        var content = p.command.Substring(numbering.Length + code.Length + 1);
+        parts = new[] { "logloud", code, content };
       }
       // Other commands are split on spaces with empty entries dropped, so "state" gives one part,
       // and an empty command gives no parts and the command "".
@@ -220,8 +220,8 @@ namespace PGS325Agent.SVC_CODE
       var timedoutUsers = verifiedClientsDic.Where(
         item =>
         {
-          bool disconneced = ((WSSession)item.Value.WSSessionHandler)!.State != WebSocketSharp.WebSocketState.Open;
-          if (item.Value.IsTimedout || disconneced)
+          bool disconnected = ((WSSession)item.Value.WSSessionHandler)!.State != WebSocketSharp.WebSocketState.Open;
+          if (item.Value.IsTimedout || disconnected)
             return true;
           return false;
         }).ToArray();
@@ -238,7 +238,7 @@ namespace PGS325Agent.SVC_CODE
       Task.Run(() =>
       {
         CleanTimedoutClients();
-        var p = new PGSProtocol(PGSProtocol.PERMINANTE_SESSION_OF_AGENT);
+        var p = new PGSProtocol(PGSProtocol.PERMANENT_SESSION_OF_AGENT);
         foreach(var cli in verifiedClientsDic)
         {
           var session = (WSSession)cli.Value.WSSessionHandler;
@@ -259,7 +259,7 @@ namespace PGS325Agent.SVC_CODE
       Task.Run(() =>
       {
         CleanTimedoutClients();
-        var p = new PGSProtocol(PGSProtocol.PERMINANTE_SESSION_OF_AGENT);
+        var p = new PGSProtocol(PGSProtocol.PERMANENT_SESSION_OF_AGENT);
         p.command = "verify";
         p.response = $"{PGSLicense.IsActivated}";
         foreach (var cli in verifiedClientsDic)

@@ -2,7 +2,7 @@
  * Hosts the live-log websocket endpoint and broadcasts text to all of its clients. Start replaces
  * any running server with one on the configured port and path. SessionsProxy is captured from the
  * first connection that opens, so broadcasts made before any client connects reach nobody. A
- * message whose broadcast throws is kept in postbondMsg and resent before the next broadcast or
+ * message whose broadcast throws is kept in postponedMsg and resent before the next broadcast or
  * when a client connects.
  */
 using PGS325CL;
@@ -22,7 +22,7 @@ namespace PGS325Agent.SVC_CODE
     public static int port = 8625;
     public static string svcPath = "/pgslog";
     public static WebSocketSessionManager? SessionsProxy = null;
-    public static List<string> postbondMsg = new List<string>();
+    public static List<string> postponedMsg = new List<string>();
     public static WebSocketServer? server = null;
 
     internal static void Start(bool withSSL = false)
@@ -63,20 +63,20 @@ namespace PGS325Agent.SVC_CODE
       // Sessions is shared by all connections of this service, so the copy from any opened
       // connection works.
       SessionsProxy = Sessions;
-      BroadcastPostbonded();
+      BroadcastPostponed();
     }
 
-    public static void BroadcastPostbonded()
+    public static void BroadcastPostponed()
     {
       try
       {
-        lock (postbondMsg)
+        lock (postponedMsg)
         {
-          foreach (string msg in postbondMsg)
+          foreach (string msg in postponedMsg)
             SessionsProxy?.Broadcast(msg);
           // The list is cleared only if every resend succeeds; an exception leaves it intact and is
           // swallowed.
-          postbondMsg.Clear();
+          postponedMsg.Clear();
         }
       }
       catch { }
@@ -86,15 +86,15 @@ namespace PGS325Agent.SVC_CODE
     {
       try
       {
-        BroadcastPostbonded();
+        BroadcastPostponed();
         SessionsProxy?.Broadcast(msg);
       }
       catch(Exception ex)
       {
         SimpleLog.Log(ex);
         // The failed message is queued for a later resend; duplicates are not checked.
-        lock (postbondMsg)
-          postbondMsg.Add(msg);
+        lock (postponedMsg)
+          postponedMsg.Add(msg);
       }
     }
 

@@ -11,7 +11,7 @@ namespace PGS325CL.Provider
     static SensorNode Read(Microsoft.Data.Sqlite.SqliteDataReader r) =>
       new SensorNode(r.GetString(0), r.GetInt32(1), r.GetInt32(2), r.GetInt32(3), r.GetInt32(4)) { is_private = r.GetInt32(5) };
 
-    public SensorNode? GetSesnorByMacAndCode(string mac, int line, int code) =>
+    public SensorNode? GetSensorByMacAndCode(string mac, int line, int code) =>
       Query(select + " WHERE node_mac = @mac AND line_no = @line AND code = @code", Read,
         ("@mac", mac), ("@line", line), ("@code", code)).FirstOrDefault();
 

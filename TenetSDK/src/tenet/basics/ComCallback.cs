@@ -4,8 +4,8 @@ namespace TenetSDK.tenet.basics
 
     internal interface ComCallback
     {
-        byte[] reciveTCPData(String ip, byte[] data);
+        byte[] receiveTCPData(String ip, byte[] data);
 
-        void reciveUDPData(String ip, byte[] data);
+        void receiveUDPData(String ip, byte[] data);
     }
 }

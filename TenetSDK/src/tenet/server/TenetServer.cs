@@ -76,7 +76,7 @@ namespace TenetSDK.tenet.server
          * @param ip   请求设备端IP地址
          * @param data 请求数据体
          */
-        byte[] ComCallback.reciveTCPData(String ip, byte[] data)
+        byte[] ComCallback.receiveTCPData(String ip, byte[] data)
         {
             Logcat.d(TAG, "reciveTCPData：["
                     + ByteUtils.byte2HexString(data) + "] form(" + ip + ")");
@@ -155,7 +155,7 @@ namespace TenetSDK.tenet.server
          * @param ip   请求设备端IP地址
          * @param data 请求数据体
          */
-        void ComCallback.reciveUDPData(String ip , byte[] data)
+        void ComCallback.receiveUDPData(String ip , byte[] data)
         {
             Logcat.d(TAG, "reciveUDPData：["
                 + ByteUtils.byte2HexString(data) + "] form(" + ip + ")");

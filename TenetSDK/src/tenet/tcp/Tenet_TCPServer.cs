@@ -109,7 +109,7 @@ namespace TenetSDK.tenet.tcp
                     {
                         byte[] data = new byte[readLen];
                         System.Array.Copy(aResults, data, readLen);
-                        byte[] reply = callback.reciveTCPData(addr.ToString(), data);
+                        byte[] reply = callback.receiveTCPData(addr.ToString(), data);
                         if (null != reply)
                         {
                             Logcat.d(TAG, "send data [" + ByteUtils.byte2HexString(reply) + "] to " + addr.ToString());

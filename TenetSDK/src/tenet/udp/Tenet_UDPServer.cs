@@ -134,7 +134,7 @@ namespace TenetSDK.tenet.udp
                         {
                             continue;
                         }
-                        callback.reciveUDPData(obj.ip, obj.data);
+                        callback.receiveUDPData(obj.ip, obj.data);
                     }
                 }
                 catch (System.Exception e)
