@@ -19,9 +19,9 @@ namespace PGS325Agent.SVC_CODE
       h = 5; m = 30;
       try
       {
-        string[] lot = at.Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-        h = int.Parse(lot[0]);
-        m = int.Parse(lot[1]);
+        string[] parts = at.Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+        h = int.Parse(parts[0]);
+        m = int.Parse(parts[1]);
       }
       catch (Exception ex)
       {
@@ -33,8 +33,8 @@ namespace PGS325Agent.SVC_CODE
       var @out = new List<AtTime>();
       // Times may be separated by commas, semicolons, spaces, bars or tabs, so "6:00, 18:30" gives
       // two entries.
-      string[] lot = atArr.Split(new[] { ',', ';', ' ', '|', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-      foreach (var at in lot)
+      string[] times = atArr.Split(new[] { ',', ';', ' ', '|', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+      foreach (var at in times)
       {
         var a = new AtTime(at);
         @out.Add(a);

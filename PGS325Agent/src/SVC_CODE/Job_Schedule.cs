@@ -18,8 +18,8 @@ namespace PGS325Agent.SVC_CODE
       // "[DailyJob_AT>6:0]".
       Func<string, string, A_JOB_FUNC, int> AT = (jobName, jobData, jobFunc) =>
       {
-        var lot_of = AtTime.Factory(jobData);
-        foreach (var a in lot_of)
+        var atTimes = AtTime.Factory(jobData);
+        foreach (var a in atTimes)
         {
           Schedule(() => {
             SimpleLog.Info($"Job_Schedule {jobName}_AT", true);

@@ -144,8 +144,8 @@ namespace PGS325Agent.SVC_CODE
             SQLiteControllerProvider prov = new SQLiteControllerProvider();
             SQLiteSensorProvider sensorProv = new SQLiteSensorProvider();
             string curStates;
-            int[] curOnlines = new int[160];
-            int[] curStatuses = new int[160];
+            int[] prevOnlines = new int[160];
+            int[] prevStatuses = new int[160];
             string prevStates = "";
             string old = null;
             bool doInitial = false;
@@ -187,8 +187,8 @@ namespace PGS325Agent.SVC_CODE
             }
 
             byte[] pStates = Utils.hexString2Byte(prevStates);
-            curOnlines = Utils.getValueByBit(pStates.Take(20).ToArray());
-            curStatuses = Utils.getValueByBit(pStates.Skip(20).Take(20).ToArray());
+            prevOnlines = Utils.getValueByBit(pStates.Take(20).ToArray());
+            prevStatuses = Utils.getValueByBit(pStates.Skip(20).Take(20).ToArray());
 
             trackDic[mac] = curReport;
 
@@ -228,7 +228,7 @@ namespace PGS325Agent.SVC_CODE
                 /* forks to resolve change between new report VS. past states */
                 for (int i = 0; i < (32 * 5); i++)
                 {
-                    if (onlines[i] != curOnlines[i] || statuses[i] != curStatuses[i])
+                    if (onlines[i] != prevOnlines[i] || statuses[i] != prevStatuses[i])
                     {//32 sensors per line, line numbers start at 1, codes at 0
 
                         var lineNo = (i/32)+1;

@@ -37,14 +37,14 @@ namespace PGS325Agent.SVC_CODE
       var parts = Array.Empty<string>();
       // "log loud" commands carry free text that must not be split at spaces, so they are parsed
       // separately into three parts.
-      const string numbering = "log loud ";
-      bool isLogloud = p.command.ToLower().StartsWith(numbering) && p.command.IndexOf(' ', numbering.Length) > 0;
+      const string logLoudPrefix = "log loud ";
+      bool isLogloud = p.command.ToLower().StartsWith(logLoudPrefix) && p.command.IndexOf(' ', logLoudPrefix.Length) > 0;
       if (isLogloud)
       {
         // For "log loud 7 disk full" the code is "7" and the content is "disk full"; a code with no
         // space and text after it is not a log loud command.
-        var code = p.command.Substring(numbering.Length, p.command.IndexOf(' ', numbering.Length) - numbering.Length);
-        var content = p.command.Substring(numbering.Length + code.Length + 1);
+        var code = p.command.Substring(logLoudPrefix.Length, p.command.IndexOf(' ', logLoudPrefix.Length) - logLoudPrefix.Length);
+        var content = p.command.Substring(logLoudPrefix.Length + code.Length + 1);
         parts = new[] { "logloud", code, content };
       }
       // Other commands are split on spaces with empty entries dropped, so "state" gives one part,

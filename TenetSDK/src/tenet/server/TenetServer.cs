@@ -174,14 +174,14 @@ namespace TenetSDK.tenet.server
                         long tick = DateTime.Now.Ticks / 10000;
                         if ((tick - udpScanTime) < 60000)
                         {
-                            byte[] prev = subData.Skip(2).Take(12).ToArray();
-                            String sig = ByteUtils.byte2HexString(prev);
-                            String ipAddr = callback.GetNetParam(ip, sig, p.deviceType, p.deviceID);
+                            byte[] key = subData.Skip(2).Take(12).ToArray();
+                            String id = ByteUtils.byte2HexString(key);
+                            String ipAddr = callback.GetNetParam(ip, id, p.deviceType, p.deviceID);
                             if (!TDTools.isIPAddr(ipAddr))
                             {
                                 ipAddr = ip;
                             }
-                            TenetSDK.SetNetParam(ipAddr, sig, p.deviceID);
+                            TenetSDK.SetNetParam(ipAddr, id, p.deviceID);
                         }
                     }
                 }
