@@ -68,7 +68,7 @@ namespace TenetSDK
                 byte[] ipBytes = TDTools.ipToBytes(TenetConfig.TCP_SERVER_IP);
                 TDPackage pkg = buildUDPPackage(TenetCmd.UDP_SCAN, ipBytes);
                 pkg.deviceType = 0;
-                service.udpScanTime = DateTime.Now.Ticks / 10000L;
+                service.udpScanTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                 service.udpSender.addCmd(TDTools.package2Byte(pkg), 3, PERIOD_NORMAL);
             }
         }

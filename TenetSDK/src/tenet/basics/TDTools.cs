@@ -24,23 +24,19 @@ namespace TenetSDK.tenet.basics
         {
             List<Byte> bytes = new List<byte>();
             // int seqNum;
-            byte[] bytes1 = BitConverter.GetBytes(p.seqNum);
-            ByteUtils.putBytesToList(bytes, bytes1);
+            ByteUtils.putBytesToList(bytes, BitConverter.GetBytes(p.seqNum));
             // byte sign;
             bytes.Add(p.sign);
             // short version;
-            byte[] bytes2 = BitConverter.GetBytes(p.version);
-            ByteUtils.putBytesToList(bytes, bytes2);
+            ByteUtils.putBytesToList(bytes, BitConverter.GetBytes(p.version));
             // byte deviceType;
             bytes.Add(p.deviceType);
             // short deviceID;
-            byte[] bytes3 = BitConverter.GetBytes(p.deviceID);
-            ByteUtils.putBytesToList(bytes, bytes3);
+            ByteUtils.putBytesToList(bytes, BitConverter.GetBytes(p.deviceID));
             // byte cmd;
             bytes.Add(p.cmd);
             // int dataLen;
-            byte[] bytes4 = BitConverter.GetBytes(p.dataLen);
-            ByteUtils.putBytesToList(bytes, bytes4);
+            ByteUtils.putBytesToList(bytes, BitConverter.GetBytes(p.dataLen));
             // byte[] data;
             if (p.dataLen > 0 && null != p.data && p.data.Length == p.dataLen)
             {
@@ -49,8 +45,7 @@ namespace TenetSDK.tenet.basics
                     bytes.Add(b);
                 }
             }
-            byte[] data = ByteUtils.arraylistTobytes(bytes);
-            return data;
+            return ByteUtils.arraylistTobytes(bytes);
         }
 
         /**
@@ -69,30 +64,19 @@ namespace TenetSDK.tenet.basics
             byte[] subData = data.Skip(TDPackage.LEN_HEAD).Take(data.Length - TDPackage.LEN_HEAD).ToArray();//手工实现CopyOf
             TDPackage p = new TDPackage();
             // seqNum
-            byte[] sAry1 = head.Take(4).ToArray();
-            int seq = BitConverter.ToInt32(sAry1, 0);
-            p.seqNum = seq;
+            p.seqNum = BitConverter.ToInt32(head.Take(4).ToArray(), 0);
             // sign
-            byte sign = head[4];
-            p.sign = sign;
+            p.sign = head[4];
             // version
-            byte[] sAry2 = head.Skip(5).Take(2).ToArray();
-            short version = BitConverter.ToInt16(sAry2, 0);
-            p.version = version;
+            p.version = BitConverter.ToInt16(head.Skip(5).Take(2).ToArray(), 0);
             // deviceType
-            byte deviceType = head[7];
-            p.deviceType = deviceType;
+            p.deviceType = head[7];
             // deviceID
-            byte[] sAry3 = head.Skip(8).Take(2).ToArray();
-            short deviceId = BitConverter.ToInt16(sAry3, 0);
-            p.deviceID = deviceId;
+            p.deviceID = BitConverter.ToInt16(head.Skip(8).Take(2).ToArray(), 0);
             // cmd
-            byte cmd = head[10];
-            p.cmd = cmd;
+            p.cmd = head[10];
             // dataLen
-            byte[] sAry4 = head.Skip(11).Take(4).ToArray();
-            int dataLen = BitConverter.ToInt32(sAry4, 0);
-            p.dataLen = dataLen;
+            p.dataLen = BitConverter.ToInt32(head.Skip(11).Take(4).ToArray(), 0);
             // data
             p.data = subData;
             byte bHeadcrc = head[15];
@@ -163,9 +147,7 @@ namespace TenetSDK.tenet.basics
 
             // CRC校验位
             list.Add(makeCRC(data));
-            byte[] crcData = ByteUtils.arraylistTobytes(list);
-
-            return crcData;
+            return ByteUtils.arraylistTobytes(list);
         }
 
         /**
@@ -190,9 +172,7 @@ namespace TenetSDK.tenet.basics
         /// <returns></returns>
         public static bool isIPAddr(String str)
         {
-            String patternStr = @"(\d{1,3}\.){3}(\d{1,3})";
-            PatternCheck patternCheck = new PatternCheck(patternStr);
-            return patternCheck.Check(str);
+            return new PatternCheck(@"(\d{1,3}\.){3}(\d{1,3})").Check(str);
         }
 
         /// <summary>

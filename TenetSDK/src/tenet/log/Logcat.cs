@@ -87,9 +87,9 @@ namespace TenetSDK.tenet.log
             {
                 return;
             }
-            String folder = @"\" + DateTime.Now.ToString("yyyyMM"); ;
+            String folder = @"\" + DateTime.Now.ToString("yyyyMM");
             String fileName = "log_" + DateTime.Now.ToString("dd") + ".log";
-            fileName = @folder + @"\" + fileName;
+            fileName = folder + @"\" + fileName;
             if (!Directory.Exists(folder))
             {
                 Directory.CreateDirectory(folder);

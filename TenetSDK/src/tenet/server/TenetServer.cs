@@ -96,7 +96,7 @@ namespace TenetSDK.tenet.server
                 byte[] key = p.data.Take(12).ToArray();
                 id = ByteUtils.byte2HexString(key);
                 // 获取网络参数
-                String ipAddr = callback.GetNetParam(ip, id, (byte)p.deviceType, p.deviceID);		// 平台回调
+                String ipAddr = callback.GetNetParam(ip, id, p.deviceType, p.deviceID);		// 平台回调
                 if (!TDTools.isIPAddr(ipAddr))
                 {
                     ipAddr = ip;
@@ -139,9 +139,8 @@ namespace TenetSDK.tenet.server
             ack.dataLen = subDataLen;
             ack.data = subData;
             ack.len = TDPackage.LEN_HEAD + subDataLen;
-            byte[] pipData = TDTools.package2Byte(ack);
             // 写通道
-            return pipData;
+            return TDTools.package2Byte(ack);
         }
 
         /**
@@ -171,7 +170,7 @@ namespace TenetSDK.tenet.server
                         //增加此处判断规则，对于UDP扫描响应的数据包
                         //在60秒有效时间内接收该数据包，才调用（SetNetParam）方法，
                         //实现连接远程TCP服务器
-                        long tick = DateTime.Now.Ticks / 10000;
+                        long tick = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                         if ((tick - udpScanTime) < 60000)
                         {
                             byte[] key = subData.Skip(2).Take(12).ToArray();

@@ -33,8 +33,7 @@ namespace TenetSDK.tenet.tcp
             }
             if (queue.Count < 6666)
             {
-                DataHolder holder = new DataHolder(serverIP, serverPort, data, times, period);
-                queue.Enqueue(holder);
+                queue.Enqueue(new DataHolder(serverIP, serverPort, data, times, period));
             }
         }
 
@@ -61,7 +60,7 @@ namespace TenetSDK.tenet.tcp
                 {
                     if (queue != null && queue.Count > 0)
                     {
-                        long now = DateTime.Now.Ticks / 10000L;
+                        long now = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                         DataHolder holder = null;
                         queue.TryDequeue(out holder);
                         if (null != holder)

@@ -72,7 +72,6 @@ namespace TenetSDK.tenet.tcp
                     {
                         Logcat.i(TAG, "TCPServer wait receiving...");
                         TcpClient tcpClient = tcpListener.AcceptTcpClient();
-                        System.Net.IPAddress addr = ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Address;
                         HandleTask task = new HandleTask();
                         task.tcpClient = tcpClient;
                         task.callback = callback;
@@ -100,7 +99,6 @@ namespace TenetSDK.tenet.tcp
                 try
                 {
                     IPAddress addr = ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Address;
-                    int n = tcpClient.Available;
                     int readLen = 0;
                     byte[] aResults = new byte[128];
                     NetworkStream ns = tcpClient.GetStream();

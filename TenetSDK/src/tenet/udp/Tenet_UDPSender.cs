@@ -87,8 +87,7 @@ namespace TenetSDK.tenet.udp
             }
             if (queue.Count < 6666)
             {
-                DataHolder d = new DataHolder(data, times, period, sendIP);
-                queue.Enqueue(d);
+                queue.Enqueue(new DataHolder(data, times, period, sendIP));
             }
         }
 
@@ -117,7 +116,7 @@ namespace TenetSDK.tenet.udp
                 {
                     if (queue != null && queue.Count > 0)
                     {
-                        long time = DateTime.Now.Ticks / 10000;
+                        long time = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                         DataHolder holder = null;
                         queue.TryDequeue(out holder);
                         if (null == holder)

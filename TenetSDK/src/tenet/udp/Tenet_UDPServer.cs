@@ -42,8 +42,7 @@ namespace TenetSDK.tenet.udp
             }
             if (queue.Count < 6666)
             {
-                DataHolder d = new DataHolder(data, ip);
-                queue.Enqueue(d);
+                queue.Enqueue(new DataHolder(data, ip));
             }
         }
 
