@@ -138,9 +138,8 @@ namespace PGS325Agent
       {
         try
         {
-          var ip = new IPHelper();
           bool verified = PGSLicense.IsActivated;
-          if (verified && ip.IsTcpPortAvailable(Server.serverPort))
+          if (verified && new IPHelper().IsTcpPortAvailable(Server.serverPort))
           {
             // Subscribing only while no handler is attached keeps each retry from adding a
             // duplicate that would send every state change to clients more than once.

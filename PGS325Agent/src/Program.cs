@@ -26,11 +26,10 @@ namespace PGS325Agent
       Console.WriteLine("HI SYMENEX.");
 
       Config.Init("agent");
-      var d = Config.agentConfig.SimpleLogDir;
-      var p = Config.agentConfig.SimpleLog_Prefix;
+      var logDir = Config.agentConfig.SimpleLogDir;
 
-      Console.WriteLine(d);
-      SimpleLog.SetLogFile(d, p, null, null, null, null, null, true, true);
+      Console.WriteLine(logDir);
+      SimpleLog.SetLogFile(logDir, Config.agentConfig.SimpleLog_Prefix, null, null, null, null, null, true, true);
       SimpleLog.Log("Main start.");
       // Registered before the service is constructed, so exceptions on any thread from then on are
       // logged.

@@ -36,8 +36,7 @@ namespace PGS325Agent.SVC_CODE
       SimpleLog.Log($"PGS325Server.MigrateDB.");
       try
       {
-        var sqldata = new SQLiteControllerProvider();
-        ((DataAccess)sqldata).MigrateDB();
+        new SQLiteControllerProvider().MigrateDB();
       }
       catch (Exception ex)
       {

@@ -107,7 +107,6 @@ namespace PGS325Agent.SVC_CODE
                 counter = 1;
             }
             SQLiteControllerProvider prov = new SQLiteControllerProvider();
-            string ret = ip;
 
             ControllerNode node = prov.GetDeviceByMAC(mac);
             if (node != null)
@@ -135,7 +134,7 @@ namespace PGS325Agent.SVC_CODE
             }
 
             /* route back to Node for setup IP  or return the same IP to confirm the IP is agreed */
-            return ret;
+            return ip;
         }
 
         private bool Hdlr_OnUltraReport(string ip, string mac, byte[] states)
@@ -144,8 +143,8 @@ namespace PGS325Agent.SVC_CODE
             SQLiteControllerProvider prov = new SQLiteControllerProvider();
             SQLiteSensorProvider sensorProv = new SQLiteSensorProvider();
             string curStates;
-            int[] prevOnlines = new int[160];
-            int[] prevStatuses = new int[160];
+            int[] prevOnlines;
+            int[] prevStatuses;
             string prevStates = "";
             string old = null;
             bool doInitial = false;
@@ -220,10 +219,8 @@ namespace PGS325Agent.SVC_CODE
             ControllerNode node = prov.GetDeviceByMAC(mac);
             if (node != null && node.mac.Equals(mac))
             {
-                int[] onlines = new int[160];
-                int[] statuses = new int[160];
-                onlines = Utils.getValueByBit(states.ToArray().Take(20).ToArray());
-                statuses = Utils.getValueByBit(states.ToArray().Skip(20).Take(20).ToArray());
+                int[] onlines = Utils.getValueByBit(states.Take(20).ToArray());
+                int[] statuses = Utils.getValueByBit(states.Skip(20).Take(20).ToArray());
 
                 /* forks to resolve change between new report VS. past states */
                 for (int i = 0; i < (32 * 5); i++)
@@ -359,9 +356,7 @@ namespace PGS325Agent.SVC_CODE
                 {
                     Utils.putBytesToList(payload, Utils.int2ByteArray(integers[i]));
                 }
-                byte[] lost = Utils.arraylistTobytes(payload);
-
-                TenetSDK.TenetSDK.SetReservedLot(node.ip, node.mac, lost);//blend in the state of sensors p.t. USS-CMD
+                TenetSDK.TenetSDK.SetReservedLot(node.ip, node.mac, Utils.arraylistTobytes(payload));//blend in the state of sensors p.t. USS-CMD
             }
         }
 

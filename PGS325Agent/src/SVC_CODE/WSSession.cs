@@ -88,8 +88,7 @@ namespace PGS325Agent.SVC_CODE
             {
                 if (e.IsBinary == false && e.IsText)
                 {
-                    var remoteRequest = e.Data;
-                    WSSessionCmds.Process(this, remoteRequest);
+                    WSSessionCmds.Process(this, e.Data);
                 }
             }
             catch (Exception ex)

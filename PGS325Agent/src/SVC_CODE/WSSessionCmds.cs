@@ -220,7 +220,7 @@ namespace PGS325Agent.SVC_CODE
       var timedoutUsers = verifiedClientsDic.Where(
         item =>
         {
-          bool disconnected = ((WSSession)item.Value.WSSessionHandler)!.State != WebSocketSharp.WebSocketState.Open;
+          bool disconnected = ((WSSession)item.Value.WSSessionHandler).State != WebSocketSharp.WebSocketState.Open;
           if (item.Value.IsTimedout || disconnected)
             return true;
           return false;
@@ -285,8 +285,8 @@ namespace PGS325Agent.SVC_CODE
       SimpleLog.Log($"DeviceReported: {deviceId} | {ip} | {port} | {isOnLine}");
       lock (screensList)
       {
-        var dlist = screensList.Where(d => d.deviceId == deviceId).Select(d => d).ToList();
-        var dev = dlist!.Count() > 0 ? dlist[0] : new ScreenDeviceInfo();
+        var dlist = screensList.Where(d => d.deviceId == deviceId).ToList();
+        var dev = dlist.Count > 0 ? dlist[0] : new ScreenDeviceInfo();
         dev.deviceId = deviceId;
         if (port!= 0)
         {
@@ -294,7 +294,7 @@ namespace PGS325Agent.SVC_CODE
           dev.port = port;
         }
         dev.isOnLine = isOnLine;
-        if (dlist!.Count() <= 0) screensList.Add(dev);
+        if (dlist.Count <= 0) screensList.Add(dev);
         // The event name must match the name OnScreensChanged checks for the list to be broadcast.
         PGS325CL.Throttling.Fire("dist_screens", "");
       }
