@@ -10,7 +10,7 @@ using Xunit;
 [Collection("agent")]
 public class CommandTests
 {
-  /// <summary>Job 3: login, a wrong password, no token, an altered token.</summary>
+  /// <summary>Login, a wrong password, no token, an altered token.</summary>
   [Fact]
   public void LoginGivesATokenThatTheCommandsNeed()
   {
@@ -28,7 +28,7 @@ public class CommandTests
     }
   }
 
-  /// <summary>Job 4: every command a logged-in client may send.</summary>
+  /// <summary>Every command a logged-in client may send.</summary>
   [Fact]
   public void CommandsAreAnswered()
   {
@@ -69,7 +69,7 @@ public class CommandTests
     clients.Concat(await joining).ToList().ForEach(c => c.Dispose());
   }
 
-  /// <summary>Job 5: the log websocket gets the agent's lines while enabled, and every log loud text.</summary>
+  /// <summary>The log websocket gets the agent's lines while enabled, and every log loud text.</summary>
   [Fact]
   public void LogWebsocketFollowsLogServerSwitch()
   {

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using Xunit;
 
 /// <summary>
-/// Jobs 7 to 9 and 11: the controller server as TryConnectServer starts it, and test code in the
+/// The controller server as TryConnectServer starts it, and test code in the
 /// controllers' place. The scan broadcasts: these tests run in a private network namespace.
 /// </summary>
 [Collection("agent")]
@@ -42,7 +42,7 @@ public class ControllerTests
   }
 
   /// <summary>
-  /// Job 7: the scan reaches a controller, whose answer registers it and gets its net params (its own
+  /// The scan reaches a controller, whose answer registers it and gets its net params (its own
   /// address and the server's) under a sequence number of their own.
   /// </summary>
   [Fact]
@@ -75,7 +75,7 @@ public class ControllerTests
     Assert.StartsWith("95:157F000005", Reply(Send("127.0.0.5", id, 0x15, new byte[0])));
   }
 
-  /// <summary>Job 8: reports discover then change sensors, pushed to clients and posted under their spaces.</summary>
+  /// <summary>Reports discover then change sensors, pushed to clients and posted under their spaces.</summary>
   [Fact]
   public void UltraReportReachesClientsAndEndpoint()
   {
@@ -136,7 +136,7 @@ public class ControllerTests
     Assert.Equal(new byte[40], new SQLiteSensorProvider().GetRecentStatesByControllerMac(id));
   }
 
-  /// <summary>Job 9: a reserved bay goes to its controller as its line's bit; the finders find.</summary>
+  /// <summary>A reserved bay goes to its controller as its line's bit; the finders find.</summary>
   [Fact]
   public void ReservedLotReachesController()
   {

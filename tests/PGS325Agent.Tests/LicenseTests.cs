@@ -11,7 +11,7 @@ using Xunit;
 [Collection("agent")]
 public class LicenseTests
 {
-  /// <summary>Job 2: with no licence the agent stays inactive, keeps this machine's request and tells OnVerify.</summary>
+  /// <summary>With no licence the agent stays inactive, keeps this machine's request and tells OnVerify.</summary>
   [Fact]
   public void VerifyWithoutLicenceIsInactive()
   {
@@ -48,7 +48,7 @@ public class LicenseTests
     Assert.False(new ActivationNode("").IsApprovedWith(request));
   }
 
-  /// <summary>Job 6: a daily licence check at each time of DailyJob_AT.</summary>
+  /// <summary>A daily licence check at each time of DailyJob_AT.</summary>
   [Fact]
   public void DailyJobRunsAtEachConfiguredTime()
   {

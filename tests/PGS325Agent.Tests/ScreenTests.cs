@@ -5,7 +5,7 @@ using Xunit;
 [Collection("agent")]
 public class ScreenTests
 {
-  /// <summary>Job 10: a configured screen coming up then down is pushed as `screens` and listed by the command.</summary>
+  /// <summary>A configured screen coming up then down is pushed as `screens` and listed by the command.</summary>
   [Fact]
   public void ScreenUpAndDownArePushed()
   {

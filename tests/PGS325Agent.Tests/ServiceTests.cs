@@ -6,7 +6,7 @@ using Xunit;
 
 public class ServiceTests
 {
-  /// <summary>Job 1: the service started the README's way, used, then stopped with SIGTERM.</summary>
+  /// <summary>The service started the README's way, used, then stopped with SIGTERM.</summary>
   [Fact]
   public void StartsAsAServiceAndStopsOnSigterm()
   {
